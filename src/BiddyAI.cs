@@ -200,7 +200,7 @@ public class BiddyAI : EnemyAI
             PlayerControllerB p = players[i];
             // An enemy inside the facility only counts players inside it, and an outside one only
             // players outside.
-            if (!p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory != isOutside)
+            if (!p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory == isOutside)
             {
                 continue;
             }
