@@ -119,6 +119,7 @@ internal static class Content
         agent.angularSpeed = 300f;
         var ai = go.AddComponent<T>();
         ai.eye = Obj("Eye", go.transform, new Vector3(0f, size.y * 0.85f, size.z * 0.4f)).transform;
+        ai.creatureAnimator = go.AddComponent<Animator>();
         Visual(Obj("Body", go.transform, Vector3.up * size.y / 2f), enemyName + "Body", size);
         GameObject hit = Obj("Collision", go.transform, Vector3.zero, "Enemies");
         var col = hit.AddComponent<BoxCollider>();

@@ -132,11 +132,12 @@ public static class StandInGame
         Place(player, yaw, false);
     }
 
-    /// <summary>The ship leaves (ShipHasLeft) and is in orbit when this returns.</summary>
+    /// <summary>The ship leaves (ShipHasLeft) and is in orbit when this returns, a frame on (the game runs frames in orbit).</summary>
     public static void Leave()
     {
         Round.ShipLeave();
         for (int i = 0; !Round.inShipPhase && i < 1000; i++) Engine.Step(0.02f);
+        Engine.Step(0.02f);
     }
 
     /// <summary>A word typed into the ship's terminal: the page shown, or null.</summary>

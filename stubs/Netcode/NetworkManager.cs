@@ -11,8 +11,9 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public bool IsServer { get; private set; }
         public bool IsHost => IsServer;
-        public bool IsClient => IsServer;
-        public bool IsListening => IsServer;
+        public bool IsClient => IsServer || isClientOnly;
+        public bool IsListening => IsServer || isClientOnly;
+        bool isClientOnly;
         public ulong LocalClientId => 0;
         readonly List<ulong> clients = new List<ulong>();
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;
@@ -25,13 +26,32 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            if (IsServer) return false;
+            if (IsListening) return false;
             Singleton = this;
             IsServer = true;
             clients.Add(ServerClientId);
-            SpawnManager = new NetworkSpawnManager();
-            CustomMessagingManager = new CustomMessagingManager(this);
+            // one process: a restart keeps its spawned objects and registered handlers
+            SpawnManager ??= new NetworkSpawnManager();
+            CustomMessagingManager ??= new CustomMessagingManager(this);
             return true;
+        }
+
+        /// <summary>Joins a remote host as a client: this machine is then no server.</summary>
+        public bool StartClient()
+        {
+            if (IsListening) return false;
+            Singleton = this;
+            isClientOnly = true;
+            SpawnManager ??= new NetworkSpawnManager();
+            CustomMessagingManager ??= new CustomMessagingManager(this);
+            return true;
+        }
+
+        /// <summary>Stops hosting or the client's connection.</summary>
+        public void Shutdown(bool discardMessageQueue = false)
+        {
+            IsServer = isClientOnly = false;
+            clients.Clear();
         }
 
         /// <summary>Host hook: a remote peer connects; what is sent to it comes out of CustomMessagingManager.SentToPeer.</summary>
