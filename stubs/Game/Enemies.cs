@@ -8,8 +8,8 @@ using UnityEngine;
 using UnityEngine.AI;
 using Random = UnityEngine.Random;
 
-public enum NavSizeLimit { NoLimit, SmallSpaces, MediumSpaces }
-[Serializable] public class MiscAnimation { public string AnimString; public float priority, AnimLength; }
+public enum NavSizeLimit { NoLimit }
+[Serializable] public class MiscAnimation { }
 [Serializable] public class EnemyBehaviourState { public string name, parameterString; public bool boolValue; }
 
 public class EnemyType : ScriptableObject

@@ -10,7 +10,7 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine.InputSystem
 {
-    public class InputAction { public struct CallbackContext { public bool performed => true; } }
+    public class InputAction { public struct CallbackContext { } }
 }
 
 public class HUDManager : MonoBehaviour
@@ -64,7 +64,6 @@ public class TerminalNode : ScriptableObject
 public class TerminalKeyword : ScriptableObject
 {
     public string word;
-    public bool isVerb;
     public TerminalNode specialKeywordResult;
 }
 

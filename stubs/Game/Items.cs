@@ -25,7 +25,7 @@ public class ScanNodeProperties : MonoBehaviour
     public bool requiresLineOfSight = true;
 }
 
-public class OccludeAudio : MonoBehaviour { public bool useReverb, overridingLowPass; }
+public class OccludeAudio : MonoBehaviour { public bool useReverb; }
 
 public class GrabbableObject : NetworkBehaviour
 {
@@ -104,7 +104,7 @@ public class GiftBoxItem : GrabbableObject { }
 public class StunGrenadeItem : GrabbableObject
 {
     public GameObject stunGrenadeExplosion;
-    public AudioClip explodeSFX, pullPinSFX;
+    public AudioClip explodeSFX;
 }
 
 public class WalkieTalkie : GrabbableObject
@@ -165,7 +165,6 @@ public class UnlockableItem
     public string unlockableName;
     public GameObject prefabObject;
     public int unlockableType;
-    public bool alreadyUnlocked;
 }
 
 public class UnlockablesList : ScriptableObject { public List<UnlockableItem> unlockables = new List<UnlockableItem>(); }

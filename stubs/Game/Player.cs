@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing }
+public enum CauseOfDeath { Unknown, Blast, Mauling }
 
 namespace GameNetcodeStuff
 {
@@ -12,7 +12,7 @@ namespace GameNetcodeStuff
         public string playerUsername = "Player";
         public ulong playerClientId;
         public int health = 100;
-        public bool isPlayerControlled, isPlayerDead, isInsideFactory, isInHangarShipRoom, isInElevator;
+        public bool isPlayerControlled, isPlayerDead, isInsideFactory, isInHangarShipRoom;
         public bool criticallyInjured, bleedingHeavily, disableMoveInput, disableLookInput, isTypingChat;
         public bool inSpecialInteractAnimation, snapToServerPosition, isHoldingObject;
         public EnemyAI inAnimationWithEnemy, enemyWaitingForBodyRagdoll;

@@ -13,7 +13,7 @@ using Random = UnityEngine.Random;
 [Serializable] public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int rarity; }
 [Serializable] public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
 [Serializable] public class SpawnableMapObject { public GameObject prefabToSpawn; }
-[Serializable] public class FootstepSurface { public string surfaceTag; public AudioClip[] clips = new AudioClip[0]; public AudioClip hitSurfaceSFX; }
+[Serializable] public class FootstepSurface { public string surfaceTag; public AudioClip[] clips = new AudioClip[0]; }
 
 public class SelectableLevel : ScriptableObject
 {

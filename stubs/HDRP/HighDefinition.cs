@@ -1,7 +1,7 @@
 // Stand-in for HDRP (UnityEngine.Rendering.HighDefinition): light, camera and material settings that keep their values; the light data drives the Light beside it.
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+    public enum LightUnit { Lumen }
     public enum HDLightTypeAndShape { Point, Spot, Directional }
 
     public class HDAdditionalLightData : MonoBehaviour
@@ -12,11 +12,7 @@ namespace UnityEngine.Rendering.HighDefinition
         [SerializeField] float m_ColorTemperature = -1f, m_InnerSpotPercent;
 
         Light Light => GetComponent<Light>();
-        public float intensity { get => m_Intensity; set => SetIntensity(value, m_LightUnit); }
-        public LightUnit lightUnit => m_LightUnit;
         public Color color { get => m_Color; set => SetColor(value); }
-        public float colorTemperature => m_ColorTemperature;
-        public float innerSpotPercent => m_InnerSpotPercent;
 
         public void SetIntensity(float intensity, LightUnit unit)
         {

@@ -23,7 +23,7 @@ namespace LethalLib.Modules
     {
         /// <summary>A level matches the flag named as its SelectableLevel; any other level counts as Modded.</summary>
         [Flags]
-        public enum LevelTypes { None = 0, ValeLevel = 1, CompanyBuildingLevel = 2, Vanilla = ValeLevel | CompanyBuildingLevel, Modded = 1024, All = ~0 }
+        public enum LevelTypes { None = 0, ValeLevel = 1, CompanyBuildingLevel = 2, Modded = 1024, All = ~0 }
 
         internal static bool Matches(SelectableLevel level, LevelTypes types) =>
             (types & (Enum.TryParse(level.name, out LevelTypes t) && t != LevelTypes.None ? t : LevelTypes.Modded)) != 0;

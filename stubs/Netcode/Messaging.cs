@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent, AudioKernel }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
@@ -76,7 +76,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager) => this.manager = manager;
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => SendNamedMessage(messageName, new[] { clientId }, messageStream, networkDelivery);

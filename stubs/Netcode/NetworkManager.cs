@@ -10,8 +10,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         public const ulong ServerClientId = 0;
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient => IsServer || isClientOnly;
         public bool IsListening => IsServer || isClientOnly;
         bool isClientOnly;
         public ulong LocalClientId => 0;
@@ -90,8 +88,6 @@ namespace Unity.Netcode
             foreach (var b in Behaviours()) b.OnNetworkSpawn();
         }
 
-        public void ChangeOwnership(ulong clientId) => OwnerClientId = clientId;
-
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) throw new InvalidOperationException("Object is not spawned");
@@ -116,11 +112,8 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject ? NetworkObject.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject ? NetworkObject.OwnerClientId : 0;
         public bool IsOwner => NetworkObject && NetworkObject.IsOwner;
         public bool IsServer => NetworkManager.Singleton && NetworkManager.Singleton.IsServer;
-        public bool IsHost => IsServer;
-        public bool IsClient => IsServer;
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
         public virtual void OnDestroy() { }
@@ -147,7 +140,7 @@ namespace Unity.Netcode
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
     }
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute { public bool RequireOwnership = true; }

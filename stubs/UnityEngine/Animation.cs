@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public class AnimationClip : Object
     {
@@ -81,7 +81,6 @@ namespace UnityEngine
         }
         public bool IsInTransition(int layerIndex) => next != null;
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
 
         /// <summary>Moves the states on by deltaTime scaled by speed: the crossfade completes after its duration, a
         /// one-shot state that reaches its clip's end returns to the first state, looping states go round.</summary>

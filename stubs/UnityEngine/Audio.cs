@@ -11,14 +11,12 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
         [SerializeField] float[] data = new float[0];
         [SerializeField] int channelCount = 1, rate = 44100;
-        public int channels => channelCount;
-        public int frequency => rate;
         public int samples => data.Length / channelCount;
         public float length => (float)samples / rate;
 
@@ -37,17 +35,6 @@ namespace UnityEngine
             return c;
         }
 
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            if (data.Length == 0) return false;
-            for (int i = 0; i < d.Length; i++) d[i] = data[(offsetSamples * channelCount + i) % data.Length];
-            return true;
-        }
-        public bool SetData(float[] d, int offsetSamples)
-        {
-            for (int i = 0; i < d.Length && offsetSamples * channelCount + i < data.Length; i++) data[offsetSamples * channelCount + i] = d[i];
-            return true;
-        }
         internal float At(float seconds, int channel)
         {
             int i = (int)(seconds * rate);
@@ -62,7 +49,7 @@ namespace UnityEngine
 
         public AudioClip clip;
         public float volume = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
-        public bool loop, mute, playOnAwake = true, bypassEffects, bypassListenerEffects, bypassReverbZones;
+        public bool loop, mute, playOnAwake = true, bypassListenerEffects, bypassReverbZones;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         [SerializeField] float m_Pitch = 1f;
@@ -83,8 +70,6 @@ namespace UnityEngine
             set { foreach (Voice v in Voices()) { v.offset = Pos(v); v.start = Now; } m_Pitch = value; }
         }
         public bool isPlaying => pausedAt < 0f && Voices().Any();
-        /// <summary>The clips sounding on this source now (stand-in only).</summary>
-        public IEnumerable<AudioClip> Playing => isPlaying ? Voices().Select(v => v.clip).ToList() : Enumerable.Empty<AudioClip>();
 
         public float time
         {

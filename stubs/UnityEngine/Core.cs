@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute { public readonly Type m_Type0; public RequireComponent(Type type) => m_Type0 = type; }
@@ -21,7 +21,6 @@ namespace UnityEngine
         internal bool destroyed;
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -85,7 +84,6 @@ namespace UnityEngine
         bool active = true;
         string objectTag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -99,7 +97,6 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get => objectTag; set => objectTag = value; }
         public bool CompareTag(string t) => objectTag == t;
@@ -150,8 +147,6 @@ namespace UnityEngine
                 foreach (GameObject g in child.gameObject.Tree(includeInactive)) yield return g;
         }
 
-        public static GameObject Find(string name) => Engine.SceneObjects(false).FirstOrDefault(g => g.name == name);
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
@@ -168,10 +163,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.tr;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.CompareTag(t);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -231,21 +224,12 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/')) { t = t.children.FirstOrDefault(c => c.name == part); if (t == null) return null; }
-            return t;
-        }
 
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => parentT == null ? m_LocalPosition : parentT.TransformPoint(m_LocalPosition);
@@ -260,7 +244,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -275,11 +258,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 worldPosition) { if (worldPosition != position) rotation = Quaternion.LookRotation(worldPosition - position); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 eulers) => m_LocalRotation = m_LocalRotation * Quaternion.Euler(eulers);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT) return;
@@ -305,7 +284,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         // Offsets are the corners' distances from the anchors: derived from the size, the position and the pivot.
         public Vector2 offsetMin
         {
@@ -333,8 +311,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float realtimeSinceStartup => time;
         public static int frameCount { get; internal set; }
     }
 
@@ -354,9 +330,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static GameObject prefabHolder;
-
-        /// <summary>Every live GameObject, prefabs included.</summary>
-        public static IEnumerable<GameObject> AllObjects => all.ToList();
 
         /// <summary>Keeps a prefab out of the scene, as an asset is: under a holder that never runs, so it gets no messages,
         /// Find* skips it, and Instantiate gives an active copy while its own activeSelf stays true.</summary>

@@ -7,22 +7,14 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => (float)Math.Sin(f);
-    public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -31,16 +23,12 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (var f in v) m = Min(m, f); return m; }
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (var f in v) m = Max(m, f); return m; }
-    public static int Min(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = Min(m, f); return m; }
-    public static int Max(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (var f in v) m = Max(m, f); return m; }
 
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float SmoothStep(float from, float to, float t)
     {
@@ -50,10 +38,7 @@ public static class Mathf
     }
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-    public static bool Approximately(float a, float b) =>
-        Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
     public static float DeltaAngle(float current, float target)
     {
         float d = Repeat(target - current, 360f);
@@ -64,22 +49,17 @@ public static class Mathf
 }
 
 [Serializable]
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
 
     public static Vector2 zero => new(0f, 0f);
     public static Vector2 one => new(1f, 1f);
-    public static Vector2 up => new(0f, 1f);
-    public static Vector2 down => new(0f, -1f);
-    public static Vector2 left => new(-1f, 0f);
-    public static Vector2 right => new(1f, 0f);
 
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public Vector2 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
 
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
@@ -88,47 +68,30 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
-
-    public bool Equals(Vector2 o) => x == o.x && y == o.y;
-    public override bool Equals(object o) => o is Vector2 v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => ToString("F2");
-    public string ToString(string f) => $"({Mathf.F(x, f)}, {Mathf.F(y, f)})";
 }
 
 [Serializable]
-public struct Vector3 : IEquatable<Vector3>
+public struct Vector3
 {
     public const float kEpsilon = 1E-05f;
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
     public static Vector3 right => new(1f, 0f, 0f);
     public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);
     public void Normalize() => this = Normalize(this);
-    public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
 
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > kEpsilon ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -136,11 +99,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-    public static Vector3 MoveTowards(Vector3 cur, Vector3 target, float maxDelta)
-    {
-        var d = target - cur; float m = d.magnitude;
-        return m <= maxDelta || m == 0f ? target : cur + d / m * maxDelta;
-    }
     public static float Angle(Vector3 from, Vector3 to)
     {
         float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -157,18 +115,14 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-    public override bool Equals(object o) => o is Vector3 v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => ToString("F2");
     public string ToString(string f) => $"({Mathf.F(x, f)}, {Mathf.F(y, f)}, {Mathf.F(z, f)})";
 }
 
 [Serializable]
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -262,7 +216,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
     public Quaternion normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
 
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
@@ -276,12 +229,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         wb *= sign;
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float sb = Dot(a, b) < 0f ? -t : t, sa = 1f - t;
-        return Normalize(new Quaternion(a.x * sa + b.x * sb, a.y * sa + b.y * sb, a.z * sa + b.z * sb, a.w * sa + b.w * sb));
     }
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
     {
@@ -300,18 +247,10 @@ public struct Quaternion : IEquatable<Quaternion>
         var t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-    public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-    public override bool Equals(object o) => o is Quaternion q && Equals(q);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => ToString("F5");
-    public string ToString(string f) => $"({Mathf.F(x, f)}, {Mathf.F(y, f)}, {Mathf.F(z, f)}, {Mathf.F(w, f)})";
 }
 
 [Serializable]
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -320,34 +259,12 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0f, 0f, 0f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
 
-    public static Color Lerp(Color x, Color y, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    }
-
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
-    public static Color operator *(float f, Color c) => c * f;
-    public static bool operator ==(Color x, Color y)
-    {
-        var d = x - y;
-        return d.r * d.r + d.g * d.g + d.b * d.b + d.a * d.a < 9.99999944E-11f;
-    }
-    public static bool operator !=(Color x, Color y) => !(x == y);
-
-    public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
-    public override bool Equals(object o) => o is Color c && Equals(c);
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-    public override string ToString() => $"RGBA({Mathf.F(r, "F3")}, {Mathf.F(g, "F3")}, {Mathf.F(b, "F3")}, {Mathf.F(a, "F3")})";
 }
 
 [Serializable]
-public struct Bounds : IEquatable<Bounds>
+public struct Bounds
 {
     [SerializeField] Vector3 m_Center, m_Extents;
     public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
@@ -361,51 +278,21 @@ public struct Bounds : IEquatable<Bounds>
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public void Expand(float amount) => m_Extents += Vector3.one * (amount * 0.5f);
-    public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
     public bool Contains(Vector3 p) => ClosestPoint(p).Equals(p);
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
     public Vector3 ClosestPoint(Vector3 p)
     {
         Vector3 lo = min, hi = max;
         return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
     }
-
-    public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-    public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
-    public override bool Equals(object o) => o is Bounds b && Equals(b);
-    public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
-    public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }
 
 [Serializable]
-public struct Rect : IEquatable<Rect>
+public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
-    public static Rect zero => new(0f, 0f, 0f, 0f);
-    public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
     public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center => new(x + width / 2f, y + height / 2f);
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-    public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
-    public override bool Equals(object o) => o is Rect r && Equals(r);
-    public override int GetHashCode() => HashCode.Combine(x, y, width, height);
-    public override string ToString() => $"(x:{Mathf.F(x, "F2")}, y:{Mathf.F(y, "F2")}, width:{Mathf.F(width, "F2")}, height:{Mathf.F(height, "F2")})";
 }
 
 public static class Random
@@ -426,10 +313,6 @@ public static class Random
     public static Vector3 insideUnitSphere
     {
         get { Vector3 v; do v = new(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; }
-    }
-    public static Vector3 onUnitSphere
-    {
-        get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1E-6f); return v.normalized; }
     }
     public static Vector2 insideUnitCircle
     {
@@ -457,47 +340,19 @@ public struct Keyframe
         m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent;
     }
     public float time { get => m_Time; set => m_Time = value; }
-    public float value { get => m_Value; set => m_Value = value; }
-    public float inTangent { get => m_InTangent; set => m_InTangent = value; }
-    public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
 }
 
-/// <summary>Keys sorted by time; cubic Hermite between keys from their tangents; held flat outside the keys.</summary>
+/// <summary>Keys sorted by time.</summary>
 [Serializable]
 public class AnimationCurve
 {
     [SerializeField] Keyframe[] m_Curve = new Keyframe[0];
 
     public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-    public AnimationCurve() { }
 
     public Keyframe[] keys
     {
         get => (Keyframe[])m_Curve.Clone();
         set { m_Curve = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); Array.Sort(m_Curve, (a, b) => a.time.CompareTo(b.time)); }
-    }
-    public int length => m_Curve.Length;
-
-    public float Evaluate(float time)
-    {
-        var c = m_Curve;
-        if (c.Length == 0) return 0f;
-        if (time <= c[0].time) return c[0].value;
-        if (time >= c[c.Length - 1].time) return c[c.Length - 1].value;
-        int i = 1;
-        while (c[i].time < time) i++;
-        Keyframe k0 = c[i - 1], k1 = c[i];
-        float dt = k1.time - k0.time;
-        if (dt <= 0f) return k1.value;
-        float t = (time - k0.time) / dt, t2 = t * t, t3 = t2 * t;
-        return (2f * t3 - 3f * t2 + 1f) * k0.value + (t3 - 2f * t2 + t) * dt * k0.outTangent
-             + (-2f * t3 + 3f * t2) * k1.value + (t3 - t2) * dt * k1.inTangent;
-    }
-
-    public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-    {
-        if (t0 == t1) return new AnimationCurve(new Keyframe(t0, v0));
-        float s = (v1 - v0) / (t1 - t0);
-        return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
     }
 }

@@ -42,16 +42,10 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public struct LayerMask
     {
-        [SerializeField] int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
-        public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
-
         // The layer table (Unity's built-in layers and the game's), for the game stand-in too.
         internal static readonly string[] Names = Table(
             (0, "Default"), (1, "TransparentFX"), (2, "Ignore Raycast"), (3, "Player"), (4, "Water"), (5, "UI"),
@@ -67,7 +61,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -82,7 +75,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
         public static bool queriesHitTriggers = true;
 
         // A BoxCollider in world space: centre, rotation and half extents (scale applied).

@@ -8,14 +8,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Soft }
 
     public class Mesh : Object { public Bounds bounds; }
 
@@ -50,18 +50,13 @@ namespace UnityEngine
         }
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public bool HasProperty(string n) => props.ContainsKey(n);
 
         T Get<T>(string n) => props.TryGetValue(n, out object v) && v is T t ? t : default;
         public void SetColor(string n, Color v) => props[n] = v;
-        public Color GetColor(string n) => Get<Color>(n);
         public void SetFloat(string n, float v) => props[n] = v;
         public float GetFloat(string n) => Get<float>(n);
         public void SetTexture(string n, Texture v) => props[n] = v;
         public Texture GetTexture(string n) => Get<Texture>(n);
-        string MainColor => props.ContainsKey("_BaseColor") ? "_BaseColor" : "_Color";
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
     }
 
     public class Renderer : Component
@@ -69,7 +64,6 @@ namespace UnityEngine
         [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        readonly HashSet<Material> own = new HashSet<Material>();
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
@@ -77,20 +71,6 @@ namespace UnityEngine
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
-        }
-        /// <summary>Like Unity, reading these gives this renderer its own copies, named "... (Instance)".</summary>
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) m_Materials[i] = Own(m_Materials[i]); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-        public Material material { get => m_Materials.Length > 0 ? m_Materials[0] = Own(m_Materials[0]) : null; set => sharedMaterial = value; }
-        Material Own(Material m)
-        {
-            if (!m || own.Contains(m)) return m;
-            var c = new Material(m) { name = m.name + " (Instance)" };
-            own.Add(c);
-            return c;
         }
 
         internal virtual Mesh BoundsMesh { get { MeshFilter f = GetComponent<MeshFilter>(); return f ? f.sharedMesh : null; } }
@@ -118,7 +98,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
     public class ParticleSystem : Component { }
 
@@ -134,7 +113,6 @@ namespace UnityEngine
     {
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
         public int cullingMask = -1;
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         /// <summary>Takes the other camera's settings, and like Unity its position, rotation and layer.</summary>
         public void CopyFrom(Camera other)
         {
@@ -166,7 +144,6 @@ namespace UnityEngine
     public sealed class AssetBundle : Object
     {
         readonly List<(string name, Object asset)> assets = new List<(string, Object)>();
-        bool unloaded;
 
         public static AssetBundle LoadFromFile(string path)
         {
@@ -177,13 +154,7 @@ namespace UnityEngine
         }
 
         public T LoadAsset<T>(string name) where T : Object =>
-            unloaded ? null : assets.Where(a => a.name == name).Select(a => a.asset).OfType<T>().FirstOrDefault();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            unloaded = true;
-            if (unloadAllLoadedObjects) foreach (var a in assets) DestroyImmediate(a.asset);
-        }
+            assets.Where(a => a.name == name).Select(a => a.asset).OfType<T>().FirstOrDefault();
 
         T Add<T>(T asset) where T : Object { assets.Add((asset.name, asset)); return asset; }
         T Named<T>(string name, Func<T> make) where T : Object => LoadAsset<T>(name) ?? Add(make());

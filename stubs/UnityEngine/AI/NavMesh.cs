@@ -7,8 +7,7 @@ namespace UnityEngine.AI
 
     public enum ObstacleAvoidanceType
     {
-        NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance,
-        GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance
+        LowQualityObstacleAvoidance, HighQualityObstacleAvoidance
     }
 
     public struct NavMeshHit
@@ -216,13 +215,10 @@ namespace UnityEngine.AI
         public float acceleration { get => m_Acceleration; set => m_Acceleration = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float height { get => m_Height; set => m_Height = value; }
-        public float stoppingDistance { get => m_StoppingDistance; set => m_StoppingDistance = value; }
-        public bool updateRotation { get => m_UpdateRotation; set => m_UpdateRotation = value; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get => m_ObstacleAvoidanceType; set => m_ObstacleAvoidanceType = value; }
         public Vector3 velocity { get => vel; set => vel = value; }
         public bool isStopped { get => stopped; set => stopped = value; }
         public bool hasPath => next < corners.Length;
-        public bool pathPending => false;
         public Vector3 destination { get => dest; set => SetDestination(value); }
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, 0.6f, NavMesh.AllAreas);
 
