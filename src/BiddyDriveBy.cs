@@ -193,7 +193,7 @@ public class BiddyDriveBy : MonoBehaviour
         float len = 0f;
         for (int i = 1; i < path.corners.Length; i++) len += Vector3.Distance(path.corners[i - 1], path.corners[i]);
         // The path may be at most 2.8 times the 140 m span, so 392 m.
-        if (len > HalfLength * 2.8f) return Reject("detour");
+        if (len > HalfLength * 2f * 2.8f) return Reject("detour");
         return path.corners;
     }
 

@@ -33,8 +33,8 @@ internal class CameoPuppet : MonoBehaviour
     {
         caught = true;
         spotter = who;
-        if (anim) anim.CrossFadeInFixedTime(Random.value < 0.5f ? "Angry" : "React", 0.2f);
         if (voice == null) Start(); // belt-and-braces: a puppet spawned oddly still gets a mouth
+        if (anim) anim.CrossFadeInFixedTime(Random.value < 0.5f ? "Angry" : "React", 0.2f);
         if (line)
         {
             voice.PlayOneShot(line);

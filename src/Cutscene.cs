@@ -125,6 +125,8 @@ public class BiddyCutscene : MonoBehaviour
             End();
             return;
         }
+        // Gone during the hold: the camera stays where it is while the countdown runs out.
+        if (biddyGone) { endTimer -= Time.deltaTime; if (endTimer <= 0) End(); return; }
         // State 4 picks the vanish shot. Otherwise the close-up runs for the first 2.6s, then the
         // wide shot.
         int want = biddy.currentBehaviourStateIndex == 4 ? 2 : time < CloseUpTime ? 0 : 1;

@@ -30,6 +30,9 @@ namespace CybeNia
             // Dead enemies and enemies already in a scene are ignored, so one enemy never gets two
             // scenes.
             if (!enemy || enemy.isEnemyDead || Running.ContainsKey(enemy)) return;
+            // A finished scene still lingering on this enemy gives it back first, so the new one
+            // records its real speeds.
+            foreach (var old in FindObjectsOfType<JceScene>()) if (old.enemy == enemy) old.Unfreeze();
             var g = new GameObject("BiddyJCE");
             var jce = g.AddComponent<JceScene>();
             // Registered before Init, so IsCutting is already true while the scene sets itself up.
@@ -92,6 +95,7 @@ namespace CybeNia
         bool local;
         bool killed;
         bool finished;
+        bool stoppedAgent;
         float time;
         float sinceKill;
         Vector3 enemyCenter;
@@ -119,6 +123,7 @@ namespace CybeNia
         int phase = -1;
         readonly List<(Animator, float)> frozenAnimators = new List<(Animator, float)>();
         readonly List<AudioSource> pausedAudio = new List<AudioSource>();
+        readonly List<Collider> disabledColliders = new List<Collider>();
         readonly List<UnityEngine.UI.Image> lines = new List<UnityEngine.UI.Image>();
         List<Renderer> hiddenBody = new List<Renderer>();
         float orbitDist = -1f;
@@ -233,6 +238,7 @@ namespace CybeNia
             enemy.enabled = false;
             if (enemy.agent && enemy.agent.enabled && enemy.agent.isOnNavMesh)
             {
+                stoppedAgent = !enemy.agent.isStopped;
                 enemy.agent.isStopped = true;
                 enemy.agent.velocity = Vector3.zero;
             }
@@ -242,7 +248,8 @@ namespace CybeNia
                 a.speed = 0f;
             }
             foreach (var d in enemy.GetComponentsInChildren<EnemyAICollisionDetect>())
-                foreach (var c in d.GetComponents<Collider>()) c.enabled = false;
+                foreach (var c in d.GetComponents<Collider>())
+                    if (c.enabled) { c.enabled = false; disabledColliders.Add(c); }
             foreach (var a in enemy.GetComponentsInChildren<AudioSource>())
                 if (a.isPlaying) { a.Pause(); pausedAudio.Add(a); }
         }
@@ -251,8 +258,11 @@ namespace CybeNia
         {
             foreach (var (a, s) in frozenAnimators) if (a) a.speed = s;
             foreach (var a in pausedAudio) if (a) a.UnPause();
+            foreach (var c in disabledColliders) if (c) c.enabled = true;
             frozenAnimators.Clear();
             pausedAudio.Clear();
+            disabledColliders.Clear();
+            if (stoppedAgent && enemy && enemy.agent && enemy.agent.enabled && enemy.agent.isOnNavMesh) enemy.agent.isStopped = false;
             if (enemy) enemy.enabled = true; // every effect disabled above is restored
         }
 

@@ -174,4 +174,28 @@ public class BlessingTests
         Assert.True(stomper.enabled, "unfrozen after the kill");
         Assert.False(World.Logged("Judgement Cut End"));
     }
+
+    [Fact]
+    public void AMonsterThatOutlivesItsScenesIsGivenBackWithItsHitboxPathAndSpeed()
+    {
+        World.Fresh();
+        EnemyAI stomper = Mob("/biddy mob stomper 8", "Stomper");
+        ulong id = stomper.NetworkObjectId;
+        Collider hitbox = stomper.GetComponentInChildren<EnemyAICollisionDetect>().GetComponent<Collider>();
+        float speed = stomper.creatureAnimator.speed;
+        StandInGame.Wait(0.1f); // walking
+
+        // No kill reaches this client. The scene is over but still holds the stomper when the next one starts.
+        Messages.ReceiveFromPeer(Start, NetworkManager.ServerClientId, Msg(id, 1));
+        Assert.True(World.WaitFor(() => !JceScene.IsCutting(stomper), 10f));
+        Assert.False(hitbox.enabled || stomper.enabled);
+        Assert.True(stomper.agent.isStopped);
+        Messages.ReceiveFromPeer(Start, NetworkManager.ServerClientId, Msg(id, 1));
+        Assert.True(JceScene.IsCutting(stomper));
+
+        Assert.True(World.WaitFor(() => !Object.FindObjectOfType<JceScene>(), 14f));
+        Assert.True(stomper.enabled && hitbox.enabled);
+        Assert.False(stomper.agent.isStopped);
+        Assert.Equal(speed, stomper.creatureAnimator.speed);
+    }
 }

@@ -202,6 +202,7 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (Coroutine c in Engine.coroutines) if (c.owner == this) c.done = true; }
     }
 
+    public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -232,7 +233,9 @@ namespace UnityEngine
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
         public Vector3 position
         {
-            get => parentT == null ? m_LocalPosition : parentT.TransformPoint(m_LocalPosition);
+            // Like Unity, a destroyed transform refuses to be read.
+            get => destroyed ? throw new MissingReferenceException("The object of type 'Transform' has been destroyed but you are still trying to access it.")
+                 : parentT == null ? m_LocalPosition : parentT.TransformPoint(m_LocalPosition);
             set => m_LocalPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
         }
         public Quaternion rotation
