@@ -376,7 +376,7 @@ public class BiddyAI : EnemyAI
         // The angle is 2250·p² + 90·t degrees. At the end (p = 1, t = 3) that is 2520 degrees,
         // seven full turns.
         model.localRotation = modelBaseRot * Quaternion.Euler(
-            0f, 1500f * p * p * 3f / 2f + 90f * vanishTimer, 0f);          // accelerating spin, whole body
+            0f, 2250f * p * p + 90f * vanishTimer, 0f);          // accelerating spin, whole body
 
         if (glow)
         {
@@ -514,7 +514,7 @@ public class BiddyAI : EnemyAI
                 if (BiddyAssets.SpinUp)
                 {
                     creatureSFX.clip = BiddyAssets.SpinUp;
-                    creatureSFX.time = Mathf.Max(0f, 2.09f);
+                    creatureSFX.time = 2.09f;
                     creatureSFX.Play();
                 }
                 break;

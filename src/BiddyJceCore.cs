@@ -96,7 +96,7 @@ namespace CybeNia
             Has = false;
             Plugin.Log.LogInfo($"blessing used: {p.playerUsername} saved from {enemy.enemyType.enemyName} #{enemy.NetworkObjectId} ({cause})");
 
-            ((MonoBehaviour)StartOfRound.Instance).StartCoroutine(ReleaseNextFrame(enemy, p));
+            StartOfRound.Instance.StartCoroutine(ReleaseNextFrame(enemy, p));
 
             // These steps release the player from the enemy's grab state before health is
             // restored, so the enemy's animation doesn't keep them pinned.
@@ -189,7 +189,7 @@ namespace CybeNia
             Send(MsgStart, everyoneElse, enemyId, slot);
             OnStart(enemyId, slot);
 
-            ((MonoBehaviour)StartOfRound.Instance).StartCoroutine(ServerKillLater(enemyId));
+            StartOfRound.Instance.StartCoroutine(ServerKillLater(enemyId));
         }
 
         private static void OnStart(ulong enemyId, int slot)

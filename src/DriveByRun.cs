@@ -136,7 +136,7 @@ internal class DriveByRun : MonoBehaviour
         // dive ramps from 0 to 1 over the last 0.7 s. With endTime 5 it starts at 4.3 s; at 4.65 s
         // (dive 0.5) the bike drops 0.25 m, pitches 7° and rolls 37.5°.
         var dive = Mathf.Clamp01((t - (endTime - DiveTime)) / DiveTime);
-        if (dive > 0f) { pos += Vector3.down * (dive * dive * 1.0f); rot *= Quaternion.Euler(dive * dive * 28f, 0f, dive * 75f); }
+        if (dive > 0f) { pos += Vector3.down * (dive * dive); rot *= Quaternion.Euler(dive * dive * 28f, 0f, dive * 75f); }
         bike.transform.SetPositionAndRotation(pos, rot);
     }
 
