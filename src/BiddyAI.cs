@@ -55,7 +55,7 @@ public class BiddyAI : EnemyAI
     /// This relies on Roam and the two ambient states being 0 to 2; Vanish (4) and the seen states
     /// (10 and up) fall outside.
     /// </summary>
-    private bool Roaming => currentBehaviourStateIndex <= 2;
+    private bool Roaming => currentBehaviourStateIndex <= AmbientDingDong;
 
     // Seen state n means allPlayerScripts[n - SeenBase] is the character watching us.
     public PlayerControllerB Spotter =>

@@ -138,7 +138,7 @@ internal static class BiddyAssets
         // total.
         string[] stateNames = new[] { "Roam", "AmbientScribDoon", "AmbientDingDong", "Unused", "Vanish" }
             .Concat(Enumerable.Range(5, 5).Select(i => "Unused"))
-            .Concat(Enumerable.Range(0, 64).Select(i => "Seen" + i))
+            .Concat(Enumerable.Range(0, BiddyAI.MaxPlayerSlots).Select(i => "Seen" + i))
             .ToArray();
         ai.enemyBehaviourStates = stateNames.Select(n => new EnemyBehaviourState { name = n, parameterString = "Walking", boolValue = false }).ToArray();
         ai.enemyHP = 3;

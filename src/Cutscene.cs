@@ -129,7 +129,7 @@ public class BiddyCutscene : MonoBehaviour
         if (biddyGone) { endTimer -= Time.deltaTime; if (endTimer <= 0) End(); return; }
         // State 4 picks the vanish shot. Otherwise the close-up runs for the first 2.6s, then the
         // wide shot.
-        int want = biddy.currentBehaviourStateIndex == 4 ? 2 : time < CloseUpTime ? 0 : 1;
+        int want = biddy.currentBehaviourStateIndex == BiddyAI.Vanish ? 2 : time < CloseUpTime ? 0 : 1;
         // On a change of phase the camera jumps to the new shot instead of easing across.
         bool cut = want != phase; phase = want; // phase entered this frame: place, don't glide
         var eye = biddy.eye.position;
