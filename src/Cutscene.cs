@@ -153,7 +153,7 @@ public class BiddyCutscene : MonoBehaviour
                 var mid = biddy.transform.position + Vector3.up * (biddy.eye.localPosition.y * 0.7f);
                 // The angle goes from 30° at 2.6s to 65° at 6.6s, then holds.
                 var swing = Quaternion.AngleAxis(Mathf.Lerp(30f, 65f, Mathf.Clamp01((time - CloseUpTime) / 4f)), Vector3.up) * fwd;
-                camPos = Clear(mid, mid + swing * CloseUpTime + Vector3.up * 0.25f);
+                camPos = Clear(mid, mid + swing * 2.6f + Vector3.up * 0.25f);
                 lookAt = mid;
                 fov = 55f;
                 break;

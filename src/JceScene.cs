@@ -166,7 +166,7 @@ namespace CybeNia
                     50f, UnityEngine.Random.Range(0.8f, 1f));
             Cue(Resume, BiddyAssets.JceLanding, LeadLanding, biddyPos, 50f);
             Cue(Resume, BiddyAssets.JceRev,     LeadRev,     enemyCenter, 50f, 0.7f);
-            Cue(KillAt, BiddyAssets.JceSheath,  LeadSheath,  biddyPos + Vector3.up * ClipPause, 50f);
+            Cue(KillAt, BiddyAssets.JceSheath,  LeadSheath,  biddyPos + Vector3.up * 0.6f, 50f);
             Cue(KillAt, BiddyAssets.JceFinish,  0f,          enemyCenter,   60f); // the hit at the cut
             Cue(LeaveAt, BiddyAssets.JceTrickOut, LeadTrickOut, biddyPos,                    40f);
         }
@@ -277,7 +277,7 @@ namespace CybeNia
             toP.Normalize();
 
             // Example: radius 0.5 and reach 1 give max(2.1, 3.3) = 3.3m from the enemy.
-            float dist = Mathf.Max(enemyRadius + StormTime, enemyReach + 2.3f);
+            float dist = Mathf.Max(enemyRadius + 1.6f, enemyReach + 2.3f);
             var centre = Vector3.up * .8f;
 
             float bestScore = float.MinValue;
@@ -310,7 +310,7 @@ namespace CybeNia
                     sky = Mathf.Min(sky, Vector3.Distance(o, ClearView(o, o + d * 2f)));
                 }
                 // Slight bonus for a far pose, a penalty for turning away from the player.
-                float score = sky + (reach >= dist * Loudness ? .4f : 0f) - Mathf.Abs(off) / 250f;
+                float score = sky + (reach >= dist * 0.9f ? .4f : 0f) - Mathf.Abs(off) / 250f;
                 if (score > bestScore) { bestScore = score; biddyPos = cand; }
             }
 
@@ -351,7 +351,7 @@ namespace CybeNia
             var l = lgo.AddHDLight(HDLightTypeAndShape.Point);
             l.transform.SetParent(biddy.transform, false);
             // Set in world space after parenting: 1.6m up, 0.6m behind and 0.8m to his right.
-            l.transform.position = biddyPos + Vector3.up * StormTime - fwd * ClipPause + right * 0.8f;
+            l.transform.position = biddyPos + Vector3.up * 1.6f - fwd * 0.6f + right * 0.8f;
             l.SetColor(new Color(.8f, .9f, 1f), -1f);
             l.SetRange(5f);
             l.EnableShadows(false);
@@ -525,7 +525,7 @@ namespace CybeNia
             q.GetComponent<MeshRenderer>().sharedMaterial = streakMat;
             q.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             // Scattered within 0.6 of the enemy radius around his centre.
-            q.transform.position = enemyCenter + UnityEngine.Random.insideUnitSphere * enemyRadius * ClipPause;
+            q.transform.position = enemyCenter + UnityEngine.Random.insideUnitSphere * enemyRadius * 0.6f;
             q.transform.rotation = UnityEngine.Random.rotation;
             var line = q.AddComponent<JceStreak>();
             line.length = enemyRadius * 2f + UnityEngine.Random.Range(1.5f, 3.5f);
@@ -630,15 +630,15 @@ namespace CybeNia
                     // The sweep: around to his side, pulling back and rising.
                     float t = Mathf.SmoothStep(0f, 1f,
                                     Mathf.Clamp01((time - Resume) / (KillAt - Resume - SweepLead)));
-                    var center = anchor + Vector3.up * SweepLead;
+                    var center = anchor + Vector3.up * 0.15f;
                     // The side is chosen once; 0 means not chosen yet.
                     if (side2 == 0f)
                         side2 = Vector3.Dot(PickShot(center,
-                                    biddyPos - fwd * 2.2f +  right * ClipPause + Vector3.up * 1.25f,
-                                    biddyPos - fwd * 2.2f -  right * ClipPause + Vector3.up * 1.25f)
+                                    biddyPos - fwd * 2.2f +  right * 0.6f + Vector3.up * 1.25f,
+                                    biddyPos - fwd * 2.2f -  right * 0.6f + Vector3.up * 1.25f)
                                     - biddyPos, right) >= 0f ? 1f : -1f;
                     var from = Flat((shot0 ?? anchor - fwd * 1.8f) - center);
-                    var toSide = fwd * 2.2f - right * (ClipPause * side2);
+                    var toSide = fwd * 2.2f - right * (0.6f * side2);
                     float sweep = Vector3.SignedAngle(from.normalized, toSide.normalized, Vector3.up);
                     // Kept between 0 and 360 so the sweep always turns the same way about the up
                     // axis.
@@ -647,7 +647,7 @@ namespace CybeNia
                     float wx = Vector3.Distance(Flat(biddyPos), Flat(enemy ? enemy.transform.position : biddyPos + fwd * 3f));
                     // Pulls back from 1.8m to the gap left before the enemy's reach, held between
                     // 1.6 and 2.2m.
-                    float far = Mathf.Lerp(1.8f, Mathf.Clamp(wx - enemyReach - 0.3f, StormTime, 2.2f), t);
+                    float far = Mathf.Lerp(1.8f, Mathf.Clamp(wx - enemyReach - 0.3f, 1.6f, 2.2f), t);
                     float high = Mathf.Lerp(0.05f, 0.35f, t);
                     float want = Mathf.Max(0.9f, Vector3.Distance(center, ClearView(center, center + o * far)));
                     sweepDist = sweepDist < 0 ? want
