@@ -12,7 +12,6 @@ using UnityEngine.AI;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using ItemA = Item;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -22,9 +21,9 @@ internal static class BiddyAssets
 {
     internal static EnemyType BiddyType;
     internal static GameObject BiddyPrefab;
-    internal static ItemA GiftItem;
+    internal static Item GiftItem;
     internal static GameObject GiftPrefab;
-    internal static ItemA PlushieItem;
+    internal static Item PlushieItem;
     internal static GameObject PlushiePrefab;
     internal static AudioClip PlushieSqueeze;
     const float PlushieScale = 0.26f;
@@ -92,10 +91,10 @@ internal static class BiddyAssets
         ai.creatureAnimator = modelGo.GetComponent<Animator>();
 
         // Eye
-        var eyeGo = new GameObject("Eye").transform;
-        eyeGo.SetParent(BiddyPrefab.transform, false);
-        eyeGo.localPosition = new Vector3(0f, 1.15f * scale, 0.1f);
-        ai.eye = eyeGo;
+        var eye = new GameObject("Eye").transform;
+        eye.SetParent(BiddyPrefab.transform, false);
+        eye.localPosition = new Vector3(0f, 1.15f * scale, 0.1f);
+        ai.eye = eye;
 
         // Collision
         var colliderGo = new GameObject("Collision");
@@ -171,22 +170,22 @@ internal static class BiddyAssets
         ai.enemyType = BiddyType;
 
         // Bestiary entry
-        TerminalNode bikeNode = ScriptableObject.CreateInstance<TerminalNode>();
-        bikeNode.name = "CybeNiaFile";
-        bikeNode.creatureName = "CybeNia";
-        bikeNode.clearPreviousText = true;
-        bikeNode.maxCharactersToType = 35;
-        bikeNode.displayText =
+        TerminalNode bestiaryNode = ScriptableObject.CreateInstance<TerminalNode>();
+        bestiaryNode.name = "CybeNiaFile";
+        bestiaryNode.creatureName = "CybeNia";
+        bestiaryNode.clearPreviousText = true;
+        bestiaryNode.maxCharactersToType = 35;
+        bestiaryNode.displayText =
             "CYBENIA\n\n" +
             "Sigurd's danger level: Mostly to your ego\n\n" +
             "A pilot of the Galactic League who insists, loudly and often, that he has never lost a race. Crews report muttering in empty hallways and the shuffle of small clawed feet where nobody should be.\n\n" +
             "Merchandise: a Biddy plushie has turned up in several facilities. It squeaks. The Company will buy it.\n\n";
 
-        TerminalKeyword file = ScriptableObject.CreateInstance<TerminalKeyword>();
-        file.name = "CybeNiaKeyword";
-        file.word = "biddy";
+        TerminalKeyword keyword = ScriptableObject.CreateInstance<TerminalKeyword>();
+        keyword.name = "CybeNiaKeyword";
+        keyword.word = "biddy";
 
-        Enemies.RegisterEnemy(BiddyType, Plugin.SpawnWeight.Value, Levels.LevelTypes.All, bikeNode, file);
+        Enemies.RegisterEnemy(BiddyType, Plugin.SpawnWeight.Value, Levels.LevelTypes.All, bestiaryNode, keyword);
     }
 
     /// <summary>
@@ -205,7 +204,7 @@ internal static class BiddyAssets
         GiftPrefab.AddComponent<MeshRenderer>();
         MakeSource(GiftPrefab, 25f);
 
-        GiftItem = ScriptableObject.CreateInstance<ItemA>();
+        GiftItem = ScriptableObject.CreateInstance<Item>();
         GiftItem.name = "BiddyPeaceOffering";
         SetGiftItemFields();
 
@@ -260,7 +259,7 @@ internal static class BiddyAssets
         squeakGo.transform.localPosition = new Vector3(0f, 0.25f, 0f);
         AudioSource squeak = MakeSource(squeakGo, 30f);
 
-        PlushieItem = ScriptableObject.CreateInstance<ItemA>();
+        PlushieItem = ScriptableObject.CreateInstance<Item>();
         PlushieItem.name = "BiddyPlushie";
         SetPlushieItemFields();
 
@@ -276,7 +275,7 @@ internal static class BiddyAssets
     // Re-applied by FinishWithGameAssets after the template item's fields are copied over.
     static void SetPlushieItemFields()
     {
-        ItemA item = PlushieItem;
+        Item item = PlushieItem;
         item.itemName = "Biddy plushie";
         item.spawnPrefab = PlushiePrefab;
         item.isScrap = true;
@@ -340,9 +339,9 @@ internal static class BiddyAssets
         // finished is set only at the very end. A return at the missing-gift-box check leaves it
         // false, so a later call tries the whole setup again.
         if (finished) return;
-        List<ItemA> items = StartOfRound.Instance.allItemsList.itemsList;
-        ItemA giftBox = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<GiftBoxItem>());
-        ItemA stunNade = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<StunGrenadeItem>());
+        List<Item> items = StartOfRound.Instance.allItemsList.itemsList;
+        Item giftBox = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<GiftBoxItem>());
+        Item stunNade = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<StunGrenadeItem>());
         Landmine landmine = StartOfRound.Instance.levels
             .SelectMany(l => l.spawnableMapObjects ?? Array.Empty<SpawnableMapObject>())
             .Select(m => m.prefabToSpawn ? m.prefabToSpawn.GetComponentInChildren<Landmine>() : null)
@@ -360,7 +359,7 @@ internal static class BiddyAssets
             .FirstOrDefault(t => t && t.isInverseTeleporter);
         SpinUp = invTele ? invTele.teleporterSpinSFX : null;
 
-        ItemA egg = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<StunGrenadeItem>() && i.itemName.ToLower().Contains("egg"));
+        Item egg = items.FirstOrDefault(i => i && i.spawnPrefab && i.spawnPrefab.GetComponent<StunGrenadeItem>() && i.itemName.ToLower().Contains("egg"));
         // "Flashbang" and "TeleporterBeam" choose those sounds. Any other setting uses the
         // explosion of the first stun-grenade item whose name contains "egg", in any case. A
         // missing source leaves VanishPop null, and PlayAt ignores null clips.
@@ -376,17 +375,17 @@ internal static class BiddyAssets
         // This copies every public instance field of the vanilla gift box onto our item except
         // itemId and name. That includes spawnPrefab, itemName and values, so SetGiftItemFields
         // must run right after it or the gift would spawn the vanilla box.
-        foreach (FieldInfo f in typeof(ItemA).GetFields(BindingFlags.Public | BindingFlags.Instance))
+        foreach (FieldInfo f in typeof(Item).GetFields(BindingFlags.Public | BindingFlags.Instance))
             if (f.Name != "itemId" && f.Name != "name") f.SetValue(GiftItem, f.GetValue(giftBox));
         SetGiftItemFields();
 
         CopyGiftVisuals(giftBox.spawnPrefab);
 
-        ItemA plushieSource = items.FirstOrDefault(i => i && i.itemName == "Rubber Ducky") ?? giftBox;
+        Item plushieSource = items.FirstOrDefault(i => i && i.itemName == "Rubber Ducky") ?? giftBox;
         // This is the same whole-item copy, taken from the Rubber Ducky when it exists and
         // otherwise from the gift box. SetPlushieItemFields must follow it to restore the
         // plushie's own prefab, name and values.
-        foreach (FieldInfo f in typeof(ItemA).GetFields(BindingFlags.Public | BindingFlags.Instance))
+        foreach (FieldInfo f in typeof(Item).GetFields(BindingFlags.Public | BindingFlags.Instance))
             if (f.Name != "itemId" && f.Name != "name") f.SetValue(PlushieItem, f.GetValue(plushieSource));
         SetPlushieItemFields();
 
