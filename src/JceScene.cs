@@ -644,10 +644,10 @@ namespace CybeNia
                     // axis.
                     if (sweep < 0) sweep += 360f;              // always the same way round
                     var o = Quaternion.AngleAxis(sweep * t, Vector3.up) * from.normalized;
-                    float wx = Vector3.Distance(Flat(biddyPos), Flat(enemy ? enemy.transform.position : biddyPos + fwd * 3f));
+                    float enemyGap = Vector3.Distance(Flat(biddyPos), Flat(enemy ? enemy.transform.position : biddyPos + fwd * 3f));
                     // Pulls back from 1.8m to the gap left before the enemy's reach, held between
                     // 1.6 and 2.2m.
-                    float far = Mathf.Lerp(1.8f, Mathf.Clamp(wx - enemyReach - 0.3f, 1.6f, 2.2f), t);
+                    float far = Mathf.Lerp(1.8f, Mathf.Clamp(enemyGap - enemyReach - 0.3f, 1.6f, 2.2f), t);
                     float high = Mathf.Lerp(0.05f, 0.35f, t);
                     float want = Mathf.Max(0.9f, Vector3.Distance(center, ClearView(center, center + o * far)));
                     sweepDist = sweepDist < 0 ? want
