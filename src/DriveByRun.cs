@@ -89,10 +89,10 @@ internal class DriveByRun : MonoBehaviour
         var best = float.MaxValue; var bestS = total / 2f;
         // The path is sampled every 0.5 m (a 200 m path gives 401 samples), and the nearest sample
         // to the listener wins.
-        for (float s2 = 0f; s2 <= total; s2 += 0.5f)
+        for (float along = 0f; along <= total; along += 0.5f)
         {
-            var d = (PointAt(s2) - ear).sqrMagnitude;
-            if (d < best) { best = d; bestS = s2; }
+            var d = (PointAt(along) - ear).sqrMagnitude;
+            if (d < best) { best = d; bestS = along; }
         }
         // The pass-by plays 0.2 s and the taunt 0.8 s before the nearest point. Either can be
         // negative, in which case it fires on the first visible frame.

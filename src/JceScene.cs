@@ -119,7 +119,7 @@ namespace CybeNia
         float nextLine;
         bool visorWasActive;
         Vector3? shot0;
-        float side2;
+        float sweepSide;
         int phase = -1;
         readonly List<(Animator, float)> frozenAnimators = new List<(Animator, float)>();
         readonly List<AudioSource> pausedAudio = new List<AudioSource>();
@@ -632,13 +632,13 @@ namespace CybeNia
                                     Mathf.Clamp01((time - Resume) / (KillAt - Resume - SweepLead)));
                     var center = anchor + Vector3.up * 0.15f;
                     // The side is chosen once; 0 means not chosen yet.
-                    if (side2 == 0f)
-                        side2 = Vector3.Dot(PickShot(center,
+                    if (sweepSide == 0f)
+                        sweepSide = Vector3.Dot(PickShot(center,
                                     biddyPos - fwd * 2.2f +  right * 0.6f + Vector3.up * 1.25f,
                                     biddyPos - fwd * 2.2f -  right * 0.6f + Vector3.up * 1.25f)
                                     - biddyPos, right) >= 0f ? 1f : -1f;
                     var from = Flat((shot0 ?? anchor - fwd * 1.8f) - center);
-                    var toSide = fwd * 2.2f - right * (0.6f * side2);
+                    var toSide = fwd * 2.2f - right * (0.6f * sweepSide);
                     float sweep = Vector3.SignedAngle(from.normalized, toSide.normalized, Vector3.up);
                     // Kept between 0 and 360 so the sweep always turns the same way about the up
                     // axis.
