@@ -118,7 +118,7 @@ namespace CybeNia
         UnityEngine.UI.Image tint;
         float nextLine;
         bool visorWasActive;
-        Vector3? shot0;
+        Vector3? startShot;
         float sweepSide;
         int phase = -1;
         readonly List<(Animator, float)> frozenAnimators = new List<(Animator, float)>();
@@ -591,21 +591,21 @@ namespace CybeNia
                     // orbit 360 around him, ending at the start shot
                     look = Vector3.Lerp(anchor, enemyCenter, .25f);
                     // The start shot sits to his side, behind his torso.
-                    if (!shot0.HasValue)
+                    if (!startShot.HasValue)
                     {
                         var sideOut = Vector3.Cross(Vector3.up, torsoFwd);
                         // Fixed once: 1.8m out, diagonally behind him and to his left, and 0.2m
                         // up.
-                        shot0 = anchor + (-sideOut - torsoFwd).normalized * 1.8f
+                        startShot = anchor + (-sideOut - torsoFwd).normalized * 1.8f
                               + Vector3.up * 0.2f;
                     }
-                    pos = shot0.Value; fov = 58f;
+                    pos = startShot.Value; fov = 58f;
                     if (phase == 1) break;
                     var centre = anchor + Vector3.up * .1f;
                     // The eased full turn ends where it began, so phase 1 holds on the same shot
                     // with no jump.
                     float t = Mathf.SmoothStep(0f, 1f, time / OrbitTime);
-                    var o = Quaternion.AngleAxis(360f * t, Vector3.up) * (shot0.Value - centre);
+                    var o = Quaternion.AngleAxis(360f * t, Vector3.up) * (startShot.Value - centre);
                     float need = Mathf.Max(0.9f, Vector3.Distance(centre, ClearView(centre, centre + o)));
                     // Snaps on the first frame, then closes 6×deltaTime of the gap per frame
                     // (about 10% at 60fps), so wall pull-ins glide.
@@ -620,7 +620,7 @@ namespace CybeNia
                 }
 
                 case 2: // the storm: he is off around the enemy, the light shows where
-                    pos = shot0 ?? anchor - fwd * 1.8f;
+                    pos = startShot ?? anchor - fwd * 1.8f;
                     look = enemyCenter;
                     fov = Mathf.Lerp(50f, 32f, (time - Vanish) / StormTime);
                     break;
@@ -637,7 +637,7 @@ namespace CybeNia
                                     biddyPos - fwd * 2.2f +  right * 0.6f + Vector3.up * 1.25f,
                                     biddyPos - fwd * 2.2f -  right * 0.6f + Vector3.up * 1.25f)
                                     - biddyPos, right) >= 0f ? 1f : -1f;
-                    var from = Flat((shot0 ?? anchor - fwd * 1.8f) - center);
+                    var from = Flat((startShot ?? anchor - fwd * 1.8f) - center);
                     var toSide = fwd * 2.2f - right * (0.6f * sweepSide);
                     float sweep = Vector3.SignedAngle(from.normalized, toSide.normalized, Vector3.up);
                     // Kept between 0 and 360 so the sweep always turns the same way about the up
