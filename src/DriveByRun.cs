@@ -86,19 +86,19 @@ internal class DriveByRun : MonoBehaviour
         // where along the path is the local player (or the one he spectates) closest? The pass-by sound and the taunt are timed to that point
         var me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         var ear = me != null ? (me.isPlayerDead && me.spectatedPlayerScript != null ? me.spectatedPlayerScript.transform.position : me.transform.position) : pts[pts.Length / 2];
-        var best = float.MaxValue; var bestS = total / 2f;
+        var best = float.MaxValue; var bestAlong = total / 2f;
         // The path is sampled every 0.5 m (a 200 m path gives 401 samples), and the nearest sample
         // to the listener wins.
         for (float along = 0f; along <= total; along += 0.5f)
         {
             var d = (PointAt(along) - ear).sqrMagnitude;
-            if (d < best) { best = d; bestS = along; }
+            if (d < best) { best = d; bestAlong = along; }
         }
         // The pass-by plays 0.2 s and the taunt 0.8 s before the nearest point. Either can be
         // negative, in which case it fires on the first visible frame.
-        passAt = bestS / speed - 0.2f;
-        tauntAt = bestS / speed - 0.8f;
-        Plugin.Log.LogInfo($"drive-by: closest pass {Mathf.Sqrt(best):0.0} m at {bestS / speed:0.0} s of {total / speed:0.0} s");
+        passAt = bestAlong / speed - 0.2f;
+        tauntAt = bestAlong / speed - 0.8f;
+        Plugin.Log.LogInfo($"drive-by: closest pass {Mathf.Sqrt(best):0.0} m at {bestAlong / speed:0.0} s of {total / speed:0.0} s");
     }
 
     private void Loop(AudioClip clip, float volume)
